@@ -173,9 +173,7 @@ public class FieldElement : SchemaElement {
 
 	[JsonIgnore]
 	public bool IsOptional {
-		// A default value makes a field non-optional: it is emitted as a plain value rather than
-		// an Option.
-		get { return contract == FieldContract.Optional && defaultValue == null; }
+		get { return contract == FieldContract.Optional; }
 	}
 
 	[JsonIgnore]
@@ -741,6 +739,7 @@ public class MessageElement : TypeElement {
 	}
 
 	public override void Sort(){
+		fields = fields.OrderBy(f => f.tag).ToArray();
 	}
 
 	[DefaultValue(null)]
