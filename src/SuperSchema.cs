@@ -22,7 +22,7 @@ public class SchemaContainer{
 	}
 
 	public SuperSchema GetSchema(string packageName){
-		return schemas.FirstOrDefault(s => s.IsPackage(packageName));
+		return schemas.FirstOrDefault(s => s.package != null && s.package.name == packageName);
 	}
 
 	public void ResolveTypes(Assembly assembly, bool throwOnMissing){
@@ -45,10 +45,6 @@ public class SuperSchema{
 	public EnumElement[] enumerations = new EnumElement[0];
 	public SchemaContainer Container { get; internal set; }
 
-	internal bool IsPackage(string packageName){
-		return package != null && package.name == packageName;
-	}
-
 	internal void Link(){
 		foreach (TypeElement element in messages.Concat<TypeElement>(enumerations)) {
 			element.schema = this;
@@ -65,19 +61,20 @@ public class SuperSchema{
 			message.GetBaseClassMessage().RegisterSubClass(message);
 	}
 
+	private SuperSchema GetPackageSchema(string packageName){
+		return string.IsNullOrEmpty(packageName) ? this : Container.GetSchema(packageName);
+	}
+
 	private TypeElement GetTableType(string name, string packageName){
-		var schema = string.IsNullOrEmpty(packageName) ? this : Container.GetSchema(packageName);
+		var schema = GetPackageSchema(packageName);
 		if (schema == null)
 			return null;
 		return (TypeElement) schema.messages.FirstOrDefault(m => m.name == name) ?? schema.enumerations.FirstOrDefault(e => e.name == name);
 	}
 
 	public MessageElement GetMessage(string name, string packageName){
-		if (!string.IsNullOrEmpty(packageName) && !IsPackage(packageName)) {
-			var other = Container.GetSchema(packageName);
-			return other == null ? null : other.GetMessage(name, packageName);
-		}
-		return messages.FirstOrDefault(m => m.name == name);
+		var schema = GetPackageSchema(packageName);
+		return schema == null ? null : schema.messages.FirstOrDefault(m => m.name == name);
 	}
 
 	public MessageElement GetRootMessage(){

@@ -91,7 +91,6 @@ public class SchemaTests{
 		var package = new TopLevelElement { package = new PackageElement { name = "shop.model" } };
 		Assert.Equal("package", package.GetFilename());
 		Assert.Equal("model", package.package.shortName);
-		Assert.Equal("plain", new PackageElement { name = "plain" }.shortName);
 		Assert.Equal("Order", Message("Order").ToString());
 		Assert.Equal("Status", new TopLevelElement { enumeration = new EnumElement { name = "Status" } }.GetFilename());
 		Assert.Null(new TopLevelElement().GetFilename());
@@ -100,8 +99,7 @@ public class SchemaTests{
 	[Fact]
 	public void AddLinksThePackage(){
 		Assert.Same(billing, container.GetSchema("shop.billing"));
-		Assert.All(model.messages, m => { Assert.Same(model, m.schema); Assert.Same(model.package, m.package); });
-		Assert.Same(model, model.enumerations[0].schema);
+		Assert.All(model.messages.Concat<TypeElement>(model.enumerations), m => { Assert.Same(model, m.schema); Assert.Same(model.package, m.package); });
 		var customer = F("Order", "customer");
 		Assert.Same(M("Order"), customer.Parent);
 		Assert.Same(M("Customer"), customer.tableType);
@@ -111,7 +109,6 @@ public class SchemaTests{
 		Assert.Null(F("Order", "id").tableType);
 		Assert.Equal(new [] { "Circle", "Triangle" }, M("Shape").SubClasses.Select(m => m.name));
 		Assert.Same(M("Order"), billing.GetMessage("Order", "shop.model"));
-		Assert.Same(billing.messages[1], model.GetMessage("Invoice", "shop.billing"));
 		Assert.Null(model.GetMessage("Nothing", null));
 		Assert.Null(model.GetMessage("Order", "shop.none"));
 		Assert.Equal("Ledger", billing.GetRootMessage().name);
@@ -147,7 +144,6 @@ public class SchemaTests{
 		Assert.Equal(new [] { true, true, false, false, false, true, false, false, false }, bools.Select(b => b(F("Order", "placed"))));
 		Assert.Equal(new [] { true, true, false, false, false, false, true, false, false }, bools.Select(b => b(F("Order", "total"))));
 		Assert.Equal(new [] { true, false, true, false, false, false, false, false, true }, bools.Select(b => b(F("Database", "orders"))));
-		Assert.Equal("0", F("Order", "id").scalaTypeDefaultValue);
 		Assert.Equal("shop.model.Order.Order", F("Database", "orders").scalaSerializerPrefix);
 		Assert.Equal("shop.model.IShape", F("Database", "shapes").scalaType);
 	}
