@@ -387,6 +387,8 @@ public class FieldElement : SchemaElement {
 			case FieldType.Int64:
 			case FieldType.Uint32:
 			case FieldType.Uint64:
+			case FieldType.Sint32:
+			case FieldType.Sint64:
 			case FieldType.String: // though string is often not considered a primitive, db access works differently for strings
 				return true;
 			case FieldType.Reference:
@@ -408,6 +410,8 @@ public class FieldElement : SchemaElement {
 			case FieldType.Int64:
 			case FieldType.Uint32:
 			case FieldType.Uint64:
+			case FieldType.Sint32:
+			case FieldType.Sint64:
 				return true;
 			}
 			return false;

@@ -10,6 +10,7 @@ namespace shop.model{
 		public long customer_id;
 		public long placedMsecs;
 		public int?[] tags;
+		public int offset;
 	}
 }
 
@@ -48,7 +49,7 @@ public class SchemaTests{
 			Field("type", FieldType.String), Field("total", FieldType.Formula, null, FieldContract.Optional),
 			Field("tags", FieldType.Int32, null, FieldContract.Repeated), Field("shape", FieldType.Reference, "Shape"),
 			Field("courier", FieldType.Reference, "Courier"), Field("weight", FieldType.Float, null, FieldContract.Optional),
-			Field("discount", FieldType.Float));
+			Field("discount", FieldType.Float), Field("offset", FieldType.Sint32));
 		order.message.fields[1].lookups = new [] { new LookupField { name = "customerName", field = "name" } };
 		order.message.fields[3].defaultValue = "Open";
 		order.message.fields[9].defaultValue = 1.5;
@@ -234,6 +235,8 @@ public class SchemaTests{
 	[Fact]
 	public void EmptyValuesAndMissingTypes(){
 		Assert.Equal(0L, F("Order", "id").csConvert("", 9L));
+		Assert.Equal(0, F("Order", "offset").csConvert("", null));
+		Assert.True(F("Order", "offset").isPrimitive);
 		Assert.Equal("none", F("Order", "customer").csConvert("", "none"));
 		Assert.Equal("none", F("Order", "type").csConvert(null, "none"));
 		Assert.Throws<TypeLoadException>(() => container.ResolveTypes(null, true));
