@@ -599,7 +599,7 @@ public class FieldElement : SchemaElement {
 		// key is numeric.
 		if (value == null || (value is string && string.IsNullOrEmpty((string) value)))
 		{
-			// Primitive values need to be initialised, or out and ref queryRelayParameters will not have
+			// Primitive values need to be initialised, or out and ref parameters will not have
 			// defaulted values
 			if (IsReference)
 				return defaultValue;
