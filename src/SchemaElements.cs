@@ -775,8 +775,7 @@ public class MessageElement : TypeElement {
 			{
 				if (allFields != null)
 					return allFields;
-				var list = new List<FieldElement> (fields);
-				allFields = list.ToArray ();
+				allFields = fields.ToArray ();
 				return allFields;
 			}
 			else
