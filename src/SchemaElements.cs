@@ -1,7 +1,6 @@
 using System;
 using JsonFx.Json;
 using System.Linq;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 
